@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Linq;
+using AnimationCity.Player;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AnimationCity.Tests
+{
+    /// <summary>A run of the start (Program) in this process, with HOME in a fresh folder.</summary>
+    public sealed class Game : IDisposable
+    {
+        static readonly string realHome = Environment.GetEnvironmentVariable("HOME");
+        public readonly string Home;
+
+        public Game(bool storyMode = false, string home = null)
+        {
+            EngineLoop.Reset();
+            Home = home ?? Directory.CreateTempSubdirectory("city-home").FullName;
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Program.Start(storyMode);
+        }
+
+        /// <summary>Runs typed commands, one a line, and returns what they print.</summary>
+        public string Do(string commands) =>
+            string.Join("\n", commands.Split('\n').Select(Program.Execute).Where(o => o.Length > 0));
+
+        public CityStoryDemo Story => CityStoryDemo.Instance;
+        public CityPlayerController Player => Story.player;
+        public CityFlightJourney Journey => Story.journey;
+        public T Find<T>(string name) where T : Component => UnityEngine.Object.FindObjectsOfType<T>(true).First(c => c.name == name);
+        public string SavePath => Story.SavePath;
+
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            Environment.SetEnvironmentVariable("HOME", realHome);
+        }
+    }
+}
