@@ -33,6 +33,16 @@ namespace AnimationCity.Tests
         public T Find<T>(string name) where T : Component => UnityEngine.Object.FindObjectsOfType<T>(true).First(c => c.name == name);
         public string SavePath => Story.SavePath;
 
+        /// <summary>Clicks where a world point shows on screen, by the camera's own projection.</summary>
+        public string ClickAt(Vector3 world)
+        {
+            var camera = Player.viewCamera;
+            Vector3 v = Quaternion.Inverse(camera.transform.rotation) * (world - camera.transform.position);
+            float tan = Mathf.Tan(camera.fieldOfView * .5f * Mathf.Deg2Rad);
+            float x = (v.x / v.z / (tan * camera.aspect) + 1) * .5f * Screen.width, y = (v.y / v.z / tan + 1) * .5f * Screen.height;
+            return Do(FormattableString.Invariant($"click {x} {y}"));
+        }
+
         public void Dispose()
         {
             EngineLoop.Reset();
