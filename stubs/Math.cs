@@ -48,7 +48,6 @@ namespace UnityEngine
         }
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -307,9 +306,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random generator = new System.Random(20261214);
-        /// <summary>Stand-in only: the start or a test may fix the sequence.</summary>
-        public static void InitState(int seed) { generator = new System.Random(seed); }
+        static readonly System.Random generator = new System.Random(20261214);
         public static float Range(float min, float max) => min + (max - min) * (float)generator.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
     }

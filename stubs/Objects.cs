@@ -125,14 +125,12 @@ namespace UnityEngine
             get => enabled_;
             set { if (enabled_ == value) return; enabled_ = value; EngineLoop.RefreshStates(this); }
         }
-        public bool isActiveAndEnabled => live;
         internal override bool SelfEnabled => enabled_;
     }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineLoop.coroutines.RemoveAll(c => c.owner == this);
     }
 
     public sealed class Coroutine
@@ -150,7 +148,7 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         Transform parent_;
         internal readonly List<Transform> children = new();
@@ -159,9 +157,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Transform parent { get => parent_ is not null && parent_.Alive ? parent_ : null; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parent is not null) t = t.parent; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Walk()
         {
             yield return this;

@@ -285,9 +285,6 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters =>
             runtimeAnimatorController?.parameters.Select(p => new AnimatorControllerParameter { name = p }).ToArray() ?? Array.Empty<AnimatorControllerParameter>();
         public void SetBool(int id, bool value) => bools[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool HasState(int layer, int stateId) => runtimeAnimatorController != null && runtimeAnimatorController.states.Any(s => StringToHash(s) == stateId);
         public void Play(string state, int layer = -1, float normalizedTime = 0) => GoTo(state);
         public void CrossFadeInFixedTime(string state, float duration) => GoTo(state);

@@ -32,7 +32,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (var call in listeners.ToArray()) call(); }
     }
 }
@@ -80,8 +79,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public Color highlightedColor, pressedColor, disabledColor;
     }
 
     public struct Navigation
@@ -94,7 +92,7 @@ namespace UnityEngine.UI
     {
         public bool interactable = true;
         public Graphic targetGraphic;
-        public ColorBlock colors = new() { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1, fadeDuration = .1f };
+        public ColorBlock colors = new() { highlightedColor = Color.white, pressedColor = Color.white, disabledColor = Color.white };
         public Navigation navigation = new() { mode = Navigation.Mode.Automatic };
     }
 
