@@ -114,7 +114,7 @@ namespace AnimationCity.Player
             var player = go.AddComponent<CityPlayerController>();
             player.animator = go.AddComponent<Animator>();
             player.animator.runtimeAnimatorController = new RuntimeAnimatorController("Player",
-                new[] { "Moving", "Running", "LookAround", "Airborne" }, new[] { "Idle", "Walk", "Run", "Look around", "Fly" }, new[] { new AnimationClip("Idle", 2) });
+                new[] { "Moving", "Running", "LookAround", "Airborne" }, new[] { "Idle" }, new AnimationClip[0]);
             AddRenderer(go);
 
             var fx = Child("Flight effects", go.transform, Vector3.zero);
@@ -252,7 +252,7 @@ namespace AnimationCity.Player
             AddRenderer(npc.visual.gameObject);
             npc.animator = npc.visual.gameObject.AddComponent<Animator>();
             npc.animator.runtimeAnimatorController = new RuntimeAnimatorController(name, new string[0], new[] { "Idle", "Action" },
-                new[] { new AnimationClip("Idle", 2.5f), new AnimationClip("Action", 3.2f) });
+                new[] { new AnimationClip("Action", 3.2f) });
             npc.nameLabel = Label(displayName, go.transform, 2.3f);
             return npc;
         }
@@ -289,8 +289,7 @@ namespace AnimationCity.Player
             if (parent) go.transform.SetParent(parent, false);
             var goose = go.AddComponent<CityGooseFlight>();
             goose.animator = go.AddComponent<Animator>();
-            goose.animator.runtimeAnimatorController = new RuntimeAnimatorController("Goose", new string[0], new[] { "Flapping", "Gliding" },
-                new[] { new AnimationClip("Flapping", .6f), new AnimationClip("Gliding", 1) });
+            goose.animator.runtimeAnimatorController = new RuntimeAnimatorController("Goose", new string[0], new[] { "Flapping", "Gliding" }, new AnimationClip[0]);
             AddRenderer(go);
             return goose;
         }

@@ -104,10 +104,13 @@ namespace AnimationCity.Tests
         public void JournalGuideTalkHoverAndCleanView()
         {
             using var game = new Game();
-            game.Do("press New game\npress Close help\nkey Tab");
-            Assert.Contains("[Discover] Paper Plane Promise", game.Story.ui.journalText.text);
+            game.Do("press New game\npress Close help");
+            game.Story.progress.dayViews = 2;
+            game.Do("press Journal");
+            Assert.Contains("[Discover] Paper Plane Promise\n[Visited] Kites Above the Clouds", game.Story.ui.journalText.text);
             Assert.True(game.Story.ui.journalPanel.activeSelf);
-            game.Do("press Close");
+            game.Do("key Tab");
+            Assert.False(game.Story.ui.journalPanel.activeSelf);
             game.Story.progress.flightStage = 2;
             game.Do("press Guide\nwait .1");
             Vector3 toView = CityFlightJourney.DayPoints[0] - game.Player.transform.position, back = -game.Story.follow.offset;
