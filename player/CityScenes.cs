@@ -204,14 +204,8 @@ namespace AnimationCity.Player
             Decoration("Balloon", CityDreamDecoration.Motion.Bob, new Vector3(-15, 12, 20));
         }
 
-        static GameObject Solid(string name, Vector3 center, Vector3 size)
-        {
-            var go = new GameObject(name);
-            go.transform.position = center;
-            go.AddComponent<BoxCollider>().size = size;
-            AddRenderer(go);
-            return go;
-        }
+        static void Solid(string name, Vector3 center, Vector3 size) =>
+            Prop(name, center, Vector3.one).AddComponent<BoxCollider>().size = size;
 
         static GameObject Prop(string name, Vector3 position, Vector3 scale)
         {

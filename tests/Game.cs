@@ -23,6 +23,18 @@ namespace AnimationCity.Tests
             Program.Start(storyMode);
         }
 
+        /// <summary>Where the game keeps its saves under a home folder.</summary>
+        public static string SaveFolder(string home) => Path.Combine(home, ".config", "AnimationCity", "AnimationCityStory");
+
+        /// <summary>A fresh home folder holding one save file with the given text.</summary>
+        public static string HomeWithSave(string file, string json)
+        {
+            string home = Directory.CreateTempSubdirectory("city-home").FullName;
+            Directory.CreateDirectory(SaveFolder(home));
+            File.WriteAllText(Path.Combine(SaveFolder(home), file), json);
+            return home;
+        }
+
         /// <summary>Runs typed commands, one a line, and returns what they print.</summary>
         public string Do(string commands) =>
             string.Join("\n", commands.Split('\n').Select(Program.Execute).Where(o => o.Length > 0));

@@ -28,7 +28,7 @@ namespace AnimationCity.Tests
             Assert.Contains("Objective: The Child Who Dreamed of Flying", screen);
             Assert.Contains("Tutorial: Hold Space", screen);
             Assert.DoesNotContain("[New game]", screen);
-            Assert.True(File.Exists(Path.Combine(game.Home, ".config", "AnimationCity", "AnimationCityStory", "flight_dream_v1.json")));
+            Assert.True(File.Exists(Path.Combine(Game.SaveFolder(game.Home), "flight_dream_v1.json")));
         }
 
         [Fact]
@@ -62,10 +62,7 @@ namespace AnimationCity.Tests
         [Fact]
         public void ContinueWithAnUnreadableSaveToasts()
         {
-            string home = Directory.CreateTempSubdirectory("city-home").FullName, save = Path.Combine(home, ".config", "AnimationCity", "AnimationCityStory");
-            Directory.CreateDirectory(save);
-            File.WriteAllText(Path.Combine(save, "flight_dream_v1.json"), "{\"version\":7}");
-            using var game = new Game(home: home);
+            using var game = new Game(home: Game.HomeWithSave("flight_dream_v1.json", "{\"version\":7}"));
             string screen = game.Do("press Continue\nlook");
             Assert.Contains("Toast words: No saved story was found, or the save could not be read.", screen);
             Assert.False(game.Story.HasStarted);

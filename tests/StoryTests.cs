@@ -11,10 +11,7 @@ namespace AnimationCity.Tests
         /// <summary>A new run continuing a story demo save at the given stage.</summary>
         static Game AtStage(int stage, int colors = 0, int stars = 0)
         {
-            string home = Directory.CreateTempSubdirectory("city-home").FullName, folder = Path.Combine(home, ".config", "AnimationCity", "AnimationCityStory");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "demo_save_v1.json"), $"{{\"version\":1,\"stage\":{stage},\"colors\":{colors},\"stars\":{stars}}}");
-            var game = new Game(storyMode: true, home: home);
+            var game = new Game(storyMode: true, home: Game.HomeWithSave("demo_save_v1.json", $"{{\"version\":1,\"stage\":{stage},\"colors\":{colors},\"stars\":{stars}}}"));
             game.Do("press Continue");
             return game;
         }
