@@ -208,7 +208,7 @@ namespace AnimationCity
                 // up longer.
                 Narrate(lines[Mathf.Clamp(Stage,0,6)],Stage==6?16:10);Refresh();}
             if(captionCard&&Time.unscaledTime>captionUntil)captionCard.SetActive(false);
-            story.ui.interactButton.GetComponentInChildren<TextMeshProUGUI>().text=p.Airborne?(p.Hovering?"Release Hover  [F]":"Hover  [F]"):"Talk to a Friend  [E]";
+            story.ui.interactButton.GetComponentInChildren<TextMeshProUGUI>(true).text=p.Airborne?(p.Hovering?"Release Hover  [F]":"Hover  [F]"):"Talk to a Friend  [E]";
             var target=CurrentTarget(); float d=Vector3.Distance(p.transform.position,target.position); float dy=target.position.y-p.transform.position.y;
             // Heights within 2 units either way count as level, e.g. dy 5.3 shows "Rise 6 m".
             story.ui.distanceText.text=Stage>=6?"Free Flight":Stage==3?"Menu - Day / Night":Mathf.RoundToInt(d)+" m  ·  "+(dy>2?"Rise "+Mathf.CeilToInt(dy)+" m":dy<-2?"Below you":"Just ahead");

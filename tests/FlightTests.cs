@@ -47,6 +47,17 @@ namespace AnimationCity.Tests
         }
 
         [Fact]
+        public void TakeOffCountsUnderCleanView()
+        {
+            using var game = new Game();
+            game.Do("press New game\npress Close help\nkey H\nhold Space\nwait 1.5\nrelease Space");
+            Assert.False(game.Story.ui.hud.activeSelf);
+            Assert.Equal(1, game.Journey.Stage);
+            game.Do("key H");
+            Assert.EndsWith("Hover  [F]", game.Story.ui.interactButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        }
+
+        [Fact]
         public void TheFinaleNeedsEightSecondsInOneStay()
         {
             using var game = new Game();
@@ -162,7 +173,6 @@ namespace AnimationCity.Tests
             start.ArgumentList.Add(output);
             start.Environment["HOME"] = home;
             using var process = Process.Start(start);
-            process.StandardInput.WriteLine("wait 200");
             process.StandardInput.Close();
             process.StandardError.ReadToEndAsync();
             process.StandardOutput.ReadToEnd();
