@@ -288,13 +288,8 @@ namespace AnimationCity.Player
             return goose;
         }
 
-        static void Decoration(string name, CityDreamDecoration.Motion motion, Vector3 position)
-        {
-            var go = new GameObject(name);
-            go.transform.position = position;
-            go.AddComponent<CityDreamDecoration>().motion = motion;
-            AddRenderer(go);
-        }
+        static void Decoration(string name, CityDreamDecoration.Motion motion, Vector3 position) =>
+            Prop(name, position, Vector3.one).AddComponent<CityDreamDecoration>().motion = motion;
 
         static GameObject Panel(string name, Transform parent)
         {

@@ -26,9 +26,8 @@ namespace AnimationCity.Player
                 string output = Execute(line);
                 if (output.Length > 0) Console.WriteLine(output);
             }
-            // The game's own check (the flag with a folder after it) runs on by itself until it quits.
-            int flag = Array.IndexOf(args, "-city-smoke-test");
-            if (flag >= 0 && flag + 1 < args.Length)
+            // The game's own check, when its Boot made one, runs on by itself until it quits.
+            if (Object.FindObjectOfType<CityStandaloneSmokeCheck>())
                 while (EngineLoop.ExitCode == null) EngineLoop.Frame();
             return EngineLoop.ExitCode ?? 0;
         }

@@ -116,7 +116,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        internal static IEnumerable<Collider> Solid() => EngineLoop.components.OfType<Collider>().Where(c => c.Usable && !c.isTrigger);
+        internal static IEnumerable<Collider> Solid() => Queried(QueryTriggerInteraction.Ignore);
         static IEnumerable<Collider> Queried(QueryTriggerInteraction q) =>
             EngineLoop.components.OfType<Collider>().Where(c => c.Usable && (!c.isTrigger || q != QueryTriggerInteraction.Ignore)).ToList();
 
