@@ -142,8 +142,9 @@ namespace AnimationCity
                 targetTime -= step;
                 Vector3 position = transform.position;
                 Vector3 planar = new(position.x - castleCenter.x, 0f, position.z - castleCenter.z);
-                // Near the edge of the cruise area, steer back toward the centre.
-                bool forcedCentering = planar.magnitude > flightRadius - 8f;
+                // Near the edge of the cruise area, beyond the 4 m reach of the outermost waypoints,
+                // steer back toward the centre.
+                bool forcedCentering = planar.magnitude > flightRadius - 4f;
                 // While centering is forced, no new waypoint is picked, so the timer keeps running
                 // and a fresh target follows right after the ship re-enters the area.
                 if (!forcedCentering && (targetTime <= 0f || Vector3.Distance(position, destination) < 4f)) PickDestination();

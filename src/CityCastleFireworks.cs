@@ -10,7 +10,7 @@ namespace AnimationCity
     public sealed class CityCastleFireworks : MonoBehaviour
     {
         public Material sparkMaterial;
-        [Min(12f)]
+        [Min(22.1f)]
         public float cycleSeconds = 27f;
         public bool automatic = true;
         public ParticleSystem sparks, glitter, launchTrail;
@@ -164,7 +164,7 @@ namespace AnimationCity
                 nextCue++;
             }
             // Subtracting instead of zeroing carries any overshoot into the next cycle. Cues later
-            // than cycleSeconds would never fire, which is why the inspector minimum is kept above
+            // than cycleSeconds would never fire, which is why the inspector minimum is kept at
             // the latest cue.
             if (time >= cycleSeconds)
             {

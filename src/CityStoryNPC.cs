@@ -49,8 +49,9 @@ namespace AnimationCity
             timer = Random.Range(7f, 11f);
             // Uses the length of a clip named "Action" if the controller has one; otherwise the 4
             // second default stays.
-            foreach (AnimationClip clip in animator.runtimeAnimatorController.animationClips)
-                if (clip.name == "Action") actionDuration = clip.length;
+            if (animator && animator.runtimeAnimatorController)
+                foreach (AnimationClip clip in animator.runtimeAnimatorController.animationClips)
+                    if (clip.name == "Action") actionDuration = clip.length;
             Play("Idle");
         }
 
@@ -88,7 +89,7 @@ namespace AnimationCity
             {
                 // A new leg starts only once the previous path is cleared and the pause is over,
                 // and it alternates between the two points.
-                if (!agent.hasPath && timer <= 0)
+                if (!agent.hasPath && !agent.pathPending && timer <= 0)
                 {
                     destinationB = !destinationB;
                     agent.isStopped = false;

@@ -172,8 +172,8 @@ namespace AnimationCity
             if (!story) story = FindObjectOfType<CityStoryDemo>();
             newButton.onClick.AddListener(() => {
                 // With a save present, the first press only changes the label to ask for
-                // confirmation, and a second press starts the new game. confirmingNew is not reset
-                // anywhere else, and the label keeps the confirmation text.
+                // confirmation, and a second press starts the new game. Showing the title resets the
+                // flag and the label.
                 if (story.HasSave && !confirmingNew) { confirmingNew = true; newLabel.text = "Restart? Replace Saved Progress"; }
                 else { confirmingNew = false; story.StartNew(); }
             });
@@ -199,7 +199,7 @@ namespace AnimationCity
         /// Continue is clickable only when a save exists. The check is repeated each time the title
         /// is shown.
         /// </summary>
-        public void ShowTitle() { HideModals(); hud.SetActive(false); titlePanel.SetActive(true); continueButton.interactable = story && story.HasSave; }
+        public void ShowTitle() { HideModals(); hud.SetActive(false); titlePanel.SetActive(true); continueButton.interactable = story && story.HasSave; confirmingNew = false; newLabel.text = "Begin Again"; }
         public void ShowHud() { HideModals(); hud.SetActive(true); }
         public void ShowDialogue(string speaker, string words) { HideModals(); hud.SetActive(false); dialoguePanel.SetActive(true); speakerText.text = speaker; dialogueText.text = words; }
         /// <summary>
