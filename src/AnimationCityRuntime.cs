@@ -5,6 +5,7 @@ namespace AnimationCity
     using TMPro;
     using UnityEngine;
     using UnityEngine.AI;
+    using UnityEngine.EventSystems;
     using UnityEngine.Rendering;
     using UnityEngine.Rendering.Universal;
     using UnityEngine.UI;
@@ -29,12 +30,12 @@ namespace AnimationCity
         float idleTime, lookTime, lastClick = -10;
         bool jumpHeld, jumpRequested;
         bool hasAirborneParameter;
-        [UnityEngine.HeaderAttribute("Jump and rooftop movement")]
-        [UnityEngine.Min(0.1f)]
+        [Header("Jump and rooftop movement")]
+        [Min(0.1f)]
         public float jumpHeight = 2.6f;
-        [UnityEngine.Min(1)]
+        [Min(1)]
         public float gravity = 18;
-        [UnityEngine.Min(0.1f)]
+        [Min(0.1f)]
         public float repeatJumpInterval = 0.38f;
         float verticalSpeed, nextJump;
         public float respawnBelowY = -35;
@@ -44,11 +45,11 @@ namespace AnimationCity
         CityMovingPlatform contactPlatform;
         Vector3 platformLocalFeet;
         Quaternion platformRotation;
-        [UnityEngine.HeaderAttribute("Superman flight")]
-        [UnityEngine.Min(0.1f)]
+        [Header("Superman flight")]
+        [Min(0.1f)]
         public float flySpeed = 6;
-        [UnityEngine.HeaderAttribute("Superman flight")]
-        [UnityEngine.Min(0.1f)]
+        [Header("Superman flight")]
+        [Min(0.1f)]
         public float fastFlySpeed = 8;
         public bool Flying { get; private set; }
         public bool Hovering { get; private set; }
@@ -115,8 +116,7 @@ namespace AnimationCity
                 // A left click is ignored while the right button is held or the pointer is over
                 // UI.
                 if (Input.GetMouseButtonDown(0) && !Input.GetMouseButton(1) &&
-                    (UnityEngine.EventSystems.EventSystem.current ==
-                        null || !UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject()))
+                    (EventSystem.current == null || !EventSystem.current.IsPointerOverGameObject()))
                     HandlePointer(Input.mousePosition, Time.unscaledTime);
             }
             // Jumping is rate-limited by nextJump, so holding Space re-jumps every
@@ -160,7 +160,7 @@ namespace AnimationCity
 
         void UpdateAnimation()
         {
-            Vector3 delta = (transform.position - lastPosition);
+            Vector3 delta = transform.position - lastPosition;
             delta.y = 0;
             // The distance threshold scales with frame time, about 0.035 units per second of
             // horizontal drift, so jitter does not count as walking.

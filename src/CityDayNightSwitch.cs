@@ -24,7 +24,7 @@ namespace AnimationCity
         /// Night is detected from the active scene name only. Any scene other than NightScene
         /// counts as day.
         /// </summary>
-        public bool IsNight => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == NightScene;
+        public bool IsNight => SceneManager.GetActiveScene().name == NightScene;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics() => Instance = null;
@@ -186,7 +186,7 @@ namespace AnimationCity
         {
             if (string.IsNullOrEmpty(path)) return null;
             var names = path.Split('/');
-            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
+            foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects())
             {
                 if (root.name != names[0]) continue;
                 var t = root.transform;

@@ -54,7 +54,7 @@ namespace AnimationCity
                 {
                     var a = Direction((i - 1) * size + offset);
                     var b = Direction(i * size + offset);
-                    turn = Mathf.Max(turn, UnityEngine.Quaternion.Angle(a, b) / size);
+                    turn = Mathf.Max(turn, Quaternion.Angle(a, b) / size);
                 }
                 // Each sample's speed is the lower of the cruise speed and the speed that keeps
                 // the sharpest-turning carriage under maxTurnDegreesPerSecond.
@@ -122,12 +122,12 @@ namespace AnimationCity
                 trainRenderer.localBounds = bounds;
         }
 
-        UnityEngine.Quaternion Direction(double d)
+        Quaternion Direction(double d)
         {
             // Heading comes from the chord across one wheelbase; a near-zero chord falls back to
             // identity.
             var tangent = Sample(d + wheelbase * 0.5) - Sample(d - wheelbase * 0.5);
-            return tangent.sqrMagnitude <= 0.00001f ? UnityEngine.Quaternion.identity : UnityEngine.Quaternion.LookRotation(tangent, Vector3.up);
+            return tangent.sqrMagnitude <= 0.00001f ? Quaternion.identity : Quaternion.LookRotation(tangent, Vector3.up);
         }
         public double DistanceAtTime(double seconds)
         {
