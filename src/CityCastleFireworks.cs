@@ -19,8 +19,7 @@ namespace AnimationCity
         readonly List<Rocket> rockets = new List<Rocket>();
         /// <summary>
         /// Launch times in seconds within one cycle, ascending, since Advance walks them in order.
-        /// The launch index is nextCue + cycle * 11, so the 11 here must match the length of this
-        /// array.
+        /// The launch index is nextCue + cycle * cues.Length.
         /// </summary>
         readonly float[] cues = { 0.7f, 3.1f, 5.7f, 6.25f, 10f, 12.2f, 15.8f, 16.4f, 17f, 21.3f, 22.1f };
         readonly Color[] palette =
@@ -160,7 +159,7 @@ namespace AnimationCity
                 // Each launch index seeds its own position, palette colour and style, so every
                 // cycle looks different yet is reproducible. For example, cycle 1, cue 2 gives
                 // index 13, colour 13 % 5 = 3 and style 13 % 3 = 1.
-                Launch(nextCue + cycle * 11);
+                Launch(nextCue + cycle * cues.Length);
                 nextCue++;
             }
             // Subtracting instead of zeroing carries any overshoot into the next cycle. Cues later

@@ -27,7 +27,7 @@ namespace AnimationCity
         public static readonly string[] DayNames = { "Paper Plane Promise", "Kites Above the Clouds", "Beyond the Rainbow" };
         public static readonly string[] NightNames = { "Where Wishes Glow", "Starlight Passage", "A Place by the Moon" };
         public bool CleanView { get; private set; }
-        public bool IsNight => SceneManager.GetActiveScene().name == "AnimationCity_Night";
+        public bool IsNight => SceneManager.GetActiveScene().name == CityDayNightSwitch.NightScene;
         public int Stage => story.progress.flightStage;
         public float WatchSeconds => watchSeconds;
         public int DayCount => Count(story.progress.dayViews);
@@ -99,7 +99,7 @@ namespace AnimationCity
                 var m=viewpoints[i].GetComponent<CityDreamLandmark>(); if(!m)continue;
                 // The same three viewpoint transforms serve both scenes; only the bitmask read
                 // differs between day and night.
-                int mask=(IsNight?story.progress.nightViews:story.progress.dayViews);
+                int mask=IsNight?story.progress.nightViews:story.progress.dayViews;
                 m.discovered=(mask&(1<<i))!=0;
                 // Only one ring is highlighted: the lowest unvisited one, and only during the
                 // matching search stage.

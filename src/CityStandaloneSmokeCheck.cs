@@ -179,7 +179,7 @@ namespace AnimationCity
                         Check(Application.platform == RuntimePlatform.WindowsPlayer, "Native Windows player");
                         Check(!journey.IsNight && demo.ui.titlePanel.activeSelf, "Daytime title starts correctly");
                         Check(LightmapSettings.lightmaps.Length == 2, "Day baked lightmaps included");
-                        Check(Application.CanStreamedLevelBeLoaded("AnimationCity_Night"), "Night scene included");
+                        Check(Application.CanStreamedLevelBeLoaded(CityDayNightSwitch.NightScene), "Night scene included");
                         var materials = FindObjectsOfType<Renderer>(true)
                             .SelectMany(r => r.sharedMaterials)
                             .Where(m => m).Distinct();
