@@ -252,9 +252,9 @@ namespace AnimationCity
             for(int i=0;i<3;i++) if((mask&(1<<i))==0&&Vector3.Distance(story.player.transform.position,viewpoints[i].position)<=6.5f)
             {
                 mask|=1<<i; if(night)story.progress.nightViews=mask; else story.progress.dayViews=mask; story.Save(); Refresh();
-                string[] daySearch={"A paper plane rides the wind, carrying the freedom of the last school bell.\nPostcard found: Paper Plane Promise.","The kites aren't asking you to grow up. They just want to show you the clouds a little farther away.\nPostcard found: Kites Above the Clouds.","The rainbow isn't the finish line. It's the doorway you once drew across the sky.\nPostcard found: Beyond the Rainbow."};
-                string[] nightVisible={"Every lantern carries a wish someone whispered to the sky.\nPostcard found: Where Wishes Glow.","The stars become a path, and even a wandering dream can find its way home.\nPostcard found: Starlight Passage.","The moon didn't ask what you had become. It simply kept a place for you.\nPostcard found: A Place by the Moon."};
-                Narrate((night?nightVisible:daySearch)[i],9);
+                string[] dayPostcards={"A paper plane rides the wind, carrying the freedom of the last school bell.\nPostcard found: Paper Plane Promise.","The kites aren't asking you to grow up. They just want to show you the clouds a little farther away.\nPostcard found: Kites Above the Clouds.","The rainbow isn't the finish line. It's the doorway you once drew across the sky.\nPostcard found: Beyond the Rainbow."};
+                string[] nightPostcards={"Every lantern carries a wish someone whispered to the sky.\nPostcard found: Where Wishes Glow.","The stars become a path, and even a wandering dream can find its way home.\nPostcard found: Starlight Passage.","The moon didn't ask what you had become. It simply kept a place for you.\nPostcard found: A Place by the Moon."};
+                Narrate((night?nightPostcards:dayPostcards)[i],9);
                 // A mask of 7 means all three views are found, ending the day half at stage 3 or
                 // the night half at stage 5.
                 if(mask==7) Change(night?5:3);

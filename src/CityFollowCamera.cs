@@ -60,10 +60,10 @@ namespace AnimationCity
             // preferring small turns by 0.008 per degree.
             if(distance<2.2f)
             {
-                float best=distance;Vector3 keepOriginalHeight=new Vector3(d.x,0,d.z).normalized;
+                float best=distance;Vector3 flatDirection=new Vector3(d.x,0,d.z).normalized;
                 foreach(float yaw in new[]{0f,35,-35,70,-70,110,-110,180})
                 {
-                    Vector3 dir=(Quaternion.Euler(0,yaw,0)*keepOriginalHeight+Vector3.up*.8f).normalized;
+                    Vector3 dir=(Quaternion.Euler(0,yaw,0)*flatDirection+Vector3.up*.8f).normalized;
                     float clear=Clearance(focus,dir,requested);float score=clear-Mathf.Abs(yaw)*.008f;
                     if(clear>=2.2f&&score>best){best=score;distance=clear;d=dir;}
                 }

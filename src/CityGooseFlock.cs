@@ -52,8 +52,8 @@ namespace AnimationCity
             FrameAt(seconds,out var center,out var frame);
             // Index 4 is the lead; each lane away sits one spacing to the side, and with full
             // blend vDepth further back, turning a line into a V.
-            int lane=index-4; float backOne=Mathf.Abs(lane)*vDepth*BlendAt(seconds);
-            return center+frame*new Vector3(lane*sideSpacing,0,-backOne);
+            int lane=index-4; float back=Mathf.Abs(lane)*vDepth*BlendAt(seconds);
+            return center+frame*new Vector3(lane*sideSpacing,0,-back);
         }
         public void Evaluate(double seconds)
         {
