@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -95,8 +96,8 @@ namespace AnimationCity.Player
         /// <summary>The screen as text: the scene, then each visible button and text in hierarchy order.</summary>
         public static string Look()
         {
-            var text = new StringBuilder("scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()
+            var text = new StringBuilder("scene " + SceneManager.GetActiveScene().name);
+            foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects()
                          .Concat(EngineLoop.KeptRoots()))
                 foreach (var part in root.GetComponentsInChildren<Component>())
                 {
